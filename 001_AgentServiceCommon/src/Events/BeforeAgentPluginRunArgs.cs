@@ -1,0 +1,9 @@
+namespace Agent.Common.Events;
+
+public struct BeforeAgentPluginRunArgs
+{
+    /// <summary>
+    /// Название плагина
+    /// </summary>
+    public string PluginCommand { get; set; }
+}

@@ -1,0 +1,19 @@
+namespace Agent.Common.Helpers;
+
+public static class AsyncHelper
+{
+    private static readonly TaskFactory _taskFactory = new TaskFactory(CancellationToken.None,
+        TaskCreationOptions.None,
+        TaskContinuationOptions.None,
+        TaskScheduler.Default);
+
+    public static void RunSync(Func<Task> task)
+    {
+        _taskFactory.StartNew(task).Unwrap().GetAwaiter().GetResult();
+    }
+
+    public static TResult RunSync<TResult>(Func<Task<TResult>> task)
+    {
+        return _taskFactory.StartNew(task).Unwrap().GetAwaiter().GetResult();
+    }
+}
