@@ -26,7 +26,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using YamlDotNet.Serialization;
 using YamlDotNet.Serialization.NamingConventions;
-using static Ixtalor.YamlEngine.Models.YamlEventArgs;
+using Ixtalor.YamlEngine.Models.YamlEventArgs;
 
 namespace Ixtalor.YamlEngine.Services.Implementation
 {

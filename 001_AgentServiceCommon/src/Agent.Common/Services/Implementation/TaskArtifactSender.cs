@@ -4,7 +4,6 @@ using System.Web;
 using Agent.Common.Extensions;
 using Agent.Common.HttpServices;
 using Agent.Common.Models.AgentTaskArtifacts;
-using Agent.Common.Models.Config;
 using Fennel.CSharp;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;

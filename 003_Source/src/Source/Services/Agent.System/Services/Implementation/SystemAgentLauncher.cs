@@ -8,6 +8,7 @@ using Agent.Common.Configuration;
 using Agent.Common.DependencyInjection;
 using Agent.Common.Helpers;
 using Agent.System.Configuration;
+using AppConstants = Agent.System.Configuration.AppConstants;
 using Agent.System.DependencyInjection;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;

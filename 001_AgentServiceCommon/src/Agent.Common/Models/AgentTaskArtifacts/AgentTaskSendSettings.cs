@@ -1,0 +1,11 @@
+namespace Agent.Common.Models.AgentTaskArtifacts;
+
+/// <summary>
+/// Where an artifact is sent: the system, or an API.
+/// </summary>
+public class AgentTaskSendSettings
+{
+    public bool System { get; set; }
+
+    public ApiRequestSettings? Api { get; set; }
+}
