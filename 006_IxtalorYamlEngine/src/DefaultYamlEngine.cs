@@ -305,7 +305,7 @@ namespace Ixtalor.YamlEngine.Services.Implementation
 
             try
             {
-                job.Render(vars.Inputs);
+                job.Render(vars.Inputs, nameof(YamlJob.Env));
 
                 string jobShell = job.Settings.Shell ?? shell;
 
@@ -442,7 +442,7 @@ namespace Ixtalor.YamlEngine.Services.Implementation
 
                         initStep.Postrender(stepVars);
 
-                        foreach (var step in job.Steps)
+                        foreach (var step in job.Steps.DeepClone())
                         {
                             await RunStep(job, step, stepShell,
                                 new YamlVariables(stepEnvVars, stepVars, vars.System),
@@ -473,43 +473,51 @@ namespace Ixtalor.YamlEngine.Services.Implementation
             {
                 Action<ShellResult> callback = async (ShellResult shellResult) =>
                 {
-                    if (!string.IsNullOrEmpty(shellResult.Error))
+                    try
                     {
-                        throw new ShellException(shellResult.Error);
-                    }
-
-                    YamlStep copy = initStep.DeepClone();
-
-                    stepOutputs = MergeVariables(stepOutputs,
-                        new Dictionary<string, object>()
+                        if (!string.IsNullOrEmpty(shellResult.Error))
                         {
-                            { "shell", shellResult.Output },
-                        });
+                            throw new ShellException(shellResult.Error);
+                        }
 
-                    stepVars = MergeVariables(stepVars,
-                        new Dictionary<string, object>()
-                        {
-                            { "outputs", stepOutputs },
-                        });
+                        YamlStep copy = initStep.DeepClone();
 
-                    foreach (var step in job.Steps)
-                    {
-                        await RunStep(job, step, stepShell,
-                            new YamlVariables(stepEnvVars, stepVars, vars.System),
-                            cancellationToken);
-
-                        stepOutputs = MergeVariables(stepOutputs, step.Outputs);
+                        stepOutputs = MergeVariables(stepOutputs,
+                            new Dictionary<string, object>()
+                            {
+                                { "shell", shellResult.Output },
+                            });
 
                         stepVars = MergeVariables(stepVars,
                             new Dictionary<string, object>()
                             {
                                 { "outputs", stepOutputs },
                             });
+
+                        foreach (var step in job.Steps.DeepClone())
+                        {
+                            await RunStep(job, step, stepShell,
+                                new YamlVariables(stepEnvVars, stepVars, vars.System),
+                                cancellationToken);
+
+                            stepOutputs = MergeVariables(stepOutputs, step.Outputs);
+
+                            stepVars = MergeVariables(stepVars,
+                                new Dictionary<string, object>()
+                                {
+                                    { "outputs", stepOutputs },
+                                });
+                        }
+
+                        job.Postrender(stepVars);
+
+                        initStep = copy;
                     }
-
-                    job.Postrender(stepVars);
-
-                    initStep = copy;
+                    catch (Exception ex)
+                    {
+                        // the callback is async void: what it throws would end the process
+                        _logger.LogError(ex, "Continuous job {JobName} failed on an output line.", job.Name);
+                    }
                 };
 
                 await _shellProvider.ProcessWithCallback(stepShell, initStep.Run ?? string.Empty, stepEnvVars, callback, cancellationToken);

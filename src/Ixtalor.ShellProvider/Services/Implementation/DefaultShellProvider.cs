@@ -39,17 +39,20 @@ public class DefaultShellProvider : IShellProvider
         using var process = Start(shell, script, envVariables);
         using var _ = cancellationToken.Register(() => Kill(process));
 
-        // Only the output lines are called back: the engine's callback is an async void lambda,
-        // which would end the whole process if an error line made it throw.
-        var error = process.StandardError.ReadToEndAsync(CancellationToken.None);
-        while (await process.StandardOutput.ReadLineAsync(CancellationToken.None) is { } line)
-        {
-            callback(new ShellResult { Output = line });
-        }
+        await Task.WhenAll(
+            ReadLines(process.StandardOutput, line => callback(new ShellResult { Output = line })),
+            ReadLines(process.StandardError, line => callback(new ShellResult { Error = line })));
 
         await process.WaitForExitAsync(CancellationToken.None);
-        await error;
         cancellationToken.ThrowIfCancellationRequested();
+    }
+
+    private static async Task ReadLines(StreamReader reader, Action<string> onLine)
+    {
+        while (await reader.ReadLineAsync(CancellationToken.None) is { } line)
+        {
+            onLine(line);
+        }
     }
 
     private static Process Start(string shell, string script, IDictionary<string, string> envVariables)

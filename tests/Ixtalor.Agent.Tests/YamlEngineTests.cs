@@ -1,0 +1,108 @@
+using Ixtalor.YamlEngine;
+using Ixtalor.YamlEngine.Exceptions;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Ixtalor.Agent.Tests;
+
+public class YamlEngineTests
+{
+    private static Ixtalor.YamlEngine.Services.IYamlEngineContext CreateEngine()
+    {
+        var services = new ServiceCollection().AddLogging();
+        services.AddYamlEngine(new ConfigurationBuilder().Build(), _ => { });
+        return services.BuildServiceProvider().GetRequiredService<YamlEngineContextFactory>().CreateContext();
+    }
+
+    [Fact]
+    public async Task Script_RunsShellSteps_WithTemplatesOutputsAndStore()
+    {
+        const string script = """
+            env:
+              GREETING: hello
+            jobs:
+              - name: first
+                env:
+                  WHO: world
+                steps:
+                  - name: greet
+                    run: echo $GREETING $WHO
+                    outputs:
+                      text: "{{ _outputs.shell }}"
+                  - name: shout
+                    run: echo "{{ outputs.text }}" | tr a-z A-Z
+                    outputs:
+                      loud: "{{ _outputs.shell }}"
+                store:
+                  said: "{{ outputs.loud }}"
+                  who: "{{ env.WHO }}"
+                  level: $.level
+                artifacts:
+                  - name: report
+                    type: logs
+                    data: "{{ outputs.text }}!"
+              - name: second
+                steps:
+                  - run: printf 42
+                    store:
+                      answer: "{{ _outputs.shell }}"
+            """;
+
+        var result = await CreateEngine().Process(script, new Dictionary<string, object> { ["level"] = 3 },
+            new Dictionary<string, object>());
+
+        Assert.Equal("HELLO WORLD", result.StoredValues["said"]);
+        Assert.Equal("world", result.StoredValues["who"]);
+        Assert.Equal("3", result.StoredValues["level"]?.ToString());
+        Assert.Equal("42", result.StoredValues["answer"]);
+        Assert.Equal("hello world!", Assert.Single(result.Artifacts).Data);
+    }
+
+    [Theory]
+    [InlineData("", "Script is empty.")]
+    [InlineData("jobs:\n  - steps:\n      - run: echo a\ncontinuous-jobs:\n  - steps:\n      - run: echo b", "cannot be defined together")]
+    [InlineData("jobs:\n  - name: broken\n    steps:\n      - name: nothing", "Invalid step specification for job broken")]
+    public async Task InvalidScript_RaisesYamlValidationException(string script, string message)
+    {
+        var exception = await Assert.ThrowsAsync<YamlValidationException>(() =>
+            CreateEngine().Process(script, new Dictionary<string, object>(), new Dictionary<string, object>()));
+
+        Assert.Contains(message, exception.Message);
+    }
+
+    [Fact]
+    public async Task CommandWritingToStderr_RaisesShellException()
+    {
+        var exception = await Assert.ThrowsAsync<ShellException>(() => CreateEngine().Process(
+            "jobs:\n  - steps:\n      - run: echo broken pipe >&2",
+            new Dictionary<string, object>(), new Dictionary<string, object>()));
+
+        Assert.Equal("broken pipe", exception.Message);
+    }
+
+    [Fact]
+    public async Task ContinuousJob_WithRunInitStep_RunsItsStepsForEachLine()
+    {
+        var file = Path.GetTempFileName();
+        var script = $$$"""
+            continuous-jobs:
+              - name: lines
+                init-step:
+                  run: printf 'a\nb\nc\n'
+                steps:
+                  - run: echo "{{ outputs.shell }}" >> {{{file}}}
+            """;
+        using var cancellation = new CancellationTokenSource();
+
+        var run = CreateEngine().ProcessContinuously(script, new Dictionary<string, object>(),
+            new Dictionary<string, object>(), cancellation.Token);
+        for (var i = 0; i < 100 && File.ReadAllLines(file).Length < 3; i++)
+        {
+            await Task.Delay(50);
+        }
+        cancellation.Cancel();
+        await run;
+
+        Assert.Equal(["a", "b", "c"], File.ReadAllLines(file).Take(3).Order());
+    }
+}
