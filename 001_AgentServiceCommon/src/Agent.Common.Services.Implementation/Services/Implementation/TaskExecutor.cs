@@ -218,9 +218,9 @@ namespace Agent.Common.Services.Implementation
                 results.Add(result);
             }
 
-            var status = results.All(x => x.Event.Status == AgentTaskExecutingStatuses.Success)
+            var status = results.All(x => x.Event.Status is AgentTaskExecutingStatuses.Success or AgentTaskExecutingStatuses.Completed)
             ? AgentTaskExecutingStatuses.Success
-            : results.Any(x => x.Event.Status == AgentTaskExecutingStatuses.Success)
+            : results.Any(x => x.Event.Status is AgentTaskExecutingStatuses.Success or AgentTaskExecutingStatuses.Completed)
             ? AgentTaskExecutingStatuses.ExecutedWithWarnings
             : AgentTaskExecutingStatuses.ExecutionFailed;
 

@@ -1,0 +1,108 @@
+using System.Net.Http.Json;
+using System.Reflection;
+using Agent.Common.Configuration;
+using Agent.Common.DependencyInjection;
+using Agent.Default.Services.Implementation;
+using Ixtalor.Core.Models.Agents.Scheduler.AgentTaskEvents;
+using Ixtalor.Server;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Hosting;
+
+namespace Ixtalor.Agent.Tests;
+
+/// <summary>
+/// The stand-in server on free ports, and a default agent connected to it as the program starts one.
+/// </summary>
+public sealed class StandInServerFixture : IAsyncLifetime
+{
+    public const string AgentName = "test-agent";
+
+    public static readonly string PluginsPath = typeof(StandInServerFixture).Assembly
+        .GetCustomAttributes<AssemblyMetadataAttribute>().Single(x => x.Key == "PluginsPath").Value!;
+
+    private readonly CancellationTokenSource _stop = new();
+    private WebApplication _app = null!;
+
+    public string BaseUri { get; private set; } = string.Empty;
+
+    public string ConsulUri { get; private set; } = string.Empty;
+
+    public string AgentDirectory { get; } = Directory.CreateTempSubdirectory("agent").FullName;
+
+    public IHost Agent { get; private set; } = null!;
+
+    public Collected Collected => (Collected)_app.Services.GetService(typeof(Collected))!;
+
+    public HttpClient Client { get; } = new(new HttpClientHandler
+    {
+        ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator
+    });
+
+    public async Task InitializeAsync()
+    {
+        _app = StandInServer.Build(["--Port=0", "--ConsulPort=0"]);
+        await _app.StartAsync();
+        BaseUri = _app.Urls.Single(x => x.StartsWith("https")) + "/";
+        ConsulUri = _app.Urls.Single(x => x.StartsWith("http:")) + "/";
+        Client.BaseAddress = new Uri(BaseUri);
+
+        AppOptions.IsInsecure = true;
+        var config = Path.Combine(AgentDirectory, "monitoring-agent.conf");
+        await File.WriteAllTextAsync(config, $"""
+            BaseUri = {BaseUri}
+            ApiKey = test-key
+            FileStorage = {AgentDirectory}
+            [Agent]
+            Name = {AgentName}
+            SlotsCount = 3
+            [Plugins]
+            CSharpPath = {PluginsPath}
+            [WorkConfigs]
+            Path = {AgentDirectory}/work-configs
+            [Buffer]
+            BufferPath = {AgentDirectory}/buffer
+            FlushTime = 00:00:00.200
+            [Logging]
+            SendInterval = 00:00:00.200
+            """);
+        var launcher = new DefaultAgentLauncher();
+        Agent = launcher.GetBuilder([], config).ConfigureServices().Build();
+        _ = launcher.Start(Agent, _stop.Token);
+        await WaitFor(() => Collected.Agents.Values.Any(x => x.Name == AgentName));
+    }
+
+    /// <summary>
+    /// Sends a task from the stand-in and waits for its result.
+    /// </summary>
+    public async Task<AgentTaskResultEvent> RunTask(object task)
+    {
+        var response = await Client.PostAsJsonAsync("control/tasks", task);
+        var id = (await response.Content.ReadFromJsonAsync<IdResponse>())!.Id;
+        await WaitFor(() => Collected.Results.ContainsKey(id));
+        return Collected.Results[id];
+    }
+
+    public static async Task WaitFor(Func<bool> condition, int seconds = 20)
+    {
+        for (var i = 0; i < seconds * 20 && !condition(); i++)
+        {
+            await Task.Delay(50);
+        }
+
+        Assert.True(condition(), "The condition was not met in time.");
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _stop.CancelAsync();
+        Agent.Dispose();
+        await _app.DisposeAsync();
+    }
+
+    private record IdResponse(Guid Id);
+}
+
+[CollectionDefinition(nameof(StandInServerFixture))]
+public class StandInServerCollection : ICollectionFixture<StandInServerFixture>
+{
+}
