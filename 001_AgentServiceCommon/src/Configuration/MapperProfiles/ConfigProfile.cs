@@ -1,6 +1,7 @@
 using Ixtalor.Core.Models.Agents.Scheduler.AgentConfigs;
 using Ixtalor.Core.Models.Agents.Scheduler.AgentTasksInfo;
 using Mapster;
+using System.Text.Json.Nodes;
 
 namespace Agent.Common.Configuration.MapperProfiles;
 
@@ -15,5 +16,8 @@ public class ConfigProfile : IRegister
             .Ignore(dst => dst.HolderInfo);
 
         config.NewConfig<AgentTaskInfo, AgentLocalWorkConfig>();
+
+        // JSON nodes (variable values, global storage) have no default constructor: they are cloned
+        config.NewConfig<JsonNode, JsonNode>().MapWith(src => src == null ? null : src.DeepClone());
     }
 }

@@ -1,0 +1,103 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using System.Net.Http.Json;
+
+namespace Ixtalor.Agent.Tests;
+
+[Collection(nameof(StandInServerFixture))]
+public class WorkConfigTests(StandInServerFixture fixture)
+{
+    private static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    private static string Script(string plugin, int port, string streamKey, string format) => $"""
+        continuous-jobs:
+          - name: listen
+            init-step:
+              plugin: {plugin}
+              with:
+                listen: 127.0.0.1
+                port: {port}
+                streamKey: {streamKey}
+                format: {format}
+                customFields:
+                  source: {plugin}
+        """;
+
+    private IEnumerable<JsonElement> Records(string streamKey) => fixture.Collected.Records
+        .Select(x => JsonSerializer.SerializeToElement(x))
+        .Where(x => x.GetProperty("streamKey").GetString() == streamKey)
+        .Select(x => x.GetProperty("record"));
+
+    [Theory]
+    [InlineData("tcp")]
+    [InlineData("udp")]
+    public async Task ListenerConfig_SendsRecordsToTheCollector_UntilRemoved(string plugin)
+    {
+        var port = FreePort();
+        var streamKey = $"{plugin}-stream";
+        await fixture.Client.PostAsJsonAsync("control/work-configs",
+            new[] { new { id = port, name = plugin, script = Script(plugin, port, streamKey, "json") } });
+        await StandInServerFixture.WaitFor(() => File.Exists(Path.Combine(fixture.AgentDirectory, "work-configs", $"{port}.json")));
+
+        var lines = Encoding.UTF8.GetBytes("{\"level\":\"info\"}\nnot json\n{\"level\":\"warn\"}\n");
+        await StandInServerFixture.WaitFor(() =>
+        {
+            Send(plugin, port, lines);
+            return Records(streamKey).Any();
+        });
+
+        var record = Records(streamKey).First();
+        Assert.Equal(plugin, record.GetProperty("source").GetString());
+        Assert.DoesNotContain(Records(streamKey), x => x.ValueKind != JsonValueKind.Object);
+
+        await fixture.Client.PostAsJsonAsync("control/work-configs", Array.Empty<object>());
+        await StandInServerFixture.WaitFor(() => CanBind(plugin, port));
+        Assert.False(File.Exists(Path.Combine(fixture.AgentDirectory, "work-configs", $"{port}.json")));
+    }
+
+    private static bool CanBind(string plugin, int port)
+    {
+        try
+        {
+            using var socket = plugin == "tcp"
+                ? new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp)
+                : new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            socket.Bind(new IPEndPoint(IPAddress.Loopback, port));
+            return true;
+        }
+        catch (SocketException)
+        {
+            return false;
+        }
+    }
+
+    private static void Send(string plugin, int port, byte[] data)
+    {
+        try
+        {
+            if (plugin == "tcp")
+            {
+                using var client = new TcpClient("127.0.0.1", port);
+                client.GetStream().Write(data);
+            }
+            else
+            {
+                using var client = new UdpClient();
+                client.Send(data, "127.0.0.1", port);
+            }
+
+            Thread.Sleep(300);
+        }
+        catch (SocketException)
+        {
+            // not listening yet
+        }
+    }
+}
