@@ -78,9 +78,11 @@ public static class StandInServer
 
         app.MapGet("/api/public/pl/v1/agents/scheduler/version", Version);
         app.MapGet("/api/pl/agents/scheduler/version", Version);
-        app.MapGet("/api/pl/agents/coordinators/system-key", (HttpContext context) =>
+        app.MapGet("/api/pl/agents/coordinators/system-key", (HttpContext context, Collected collected) =>
         {
-            Print("system-key", new { userspace = context.Request.Headers["X-Smon-Userspace-Id"].ToString() });
+            var entry = new { path = context.Request.Path.Value, userspace = context.Request.Headers["X-Smon-Userspace-Id"].ToString() };
+            Print("system-key", entry);
+            collected.Requests.Enqueue(entry);
             return Results.Json(new CoordinatorKeyViewModel { Key = SystemCoordinatorKey });
         });
     }

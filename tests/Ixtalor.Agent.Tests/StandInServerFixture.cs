@@ -47,6 +47,11 @@ public sealed class StandInServerFixture : IAsyncLifetime
         Client.BaseAddress = new Uri(BaseUri);
 
         AppOptions.IsInsecure = true;
+        foreach (var plugin in new[] { "Agent.TcpPlugin", "Agent.UdpPlugin" })
+        {
+            CopyPlugin(plugin);
+        }
+
         var config = Path.Combine(AgentDirectory, "monitoring-agent.conf");
         await File.WriteAllTextAsync(config, $"""
             BaseUri = {BaseUri}
@@ -56,7 +61,7 @@ public sealed class StandInServerFixture : IAsyncLifetime
             Name = {AgentName}
             SlotsCount = 3
             [Plugins]
-            CSharpPath = {PluginsPath}
+            CSharpPath = {AgentDirectory}/plugins
             [WorkConfigs]
             Path = {AgentDirectory}/work-configs
             [Buffer]
@@ -69,6 +74,18 @@ public sealed class StandInServerFixture : IAsyncLifetime
         Agent = launcher.GetBuilder([], config).ConfigureServices().Build();
         _ = launcher.Start(Agent, _stop.Token);
         await WaitFor(() => Collected.Agents.Values.Any(x => x.Name == AgentName));
+    }
+
+    /// <summary>
+    /// Copies a built plugin's folder into the agent's plugins folder.
+    /// </summary>
+    public void CopyPlugin(string name)
+    {
+        var target = Directory.CreateDirectory(Path.Combine(AgentDirectory, "plugins", name));
+        foreach (var file in Directory.GetFiles(Path.Combine(PluginsPath, name)))
+        {
+            File.Copy(file, Path.Combine(target.FullName, Path.GetFileName(file)), true);
+        }
     }
 
     /// <summary>
