@@ -8,8 +8,6 @@ public class JsonPathExpression
 {
     private static readonly string[] _multipleMarkers = ["..", "*", "?(", ":", ","];
 
-    public string Path { get; }
-
     /// <summary>
     /// Whether the path selects at most one token: no wildcard, recursive descent, filter, slice or union.
     /// </summary>
@@ -17,7 +15,6 @@ public class JsonPathExpression
 
     public JsonPathExpression(string path)
     {
-        Path = path;
         IsStrict = !_multipleMarkers.Any(marker => WithoutQuotedNames(path).Contains(marker));
     }
 

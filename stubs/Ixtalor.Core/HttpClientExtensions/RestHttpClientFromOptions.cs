@@ -18,13 +18,10 @@ public abstract class RestHttpClientFromOptions<TOptions> where TOptions : class
     private readonly IHttpContextAccessor _httpContextAccessor;
     private readonly Uri _baseUri;
 
-    protected TOptions Options { get; }
-
     protected RestHttpClientFromOptions(IOptions<TOptions> optionsAccessor, HttpClient httpClient,
         ILoggerFactory loggerFactory, RestHttpClientOptions configuration, IHttpContextAccessor httpContextAccessor,
         string baseUri)
     {
-        Options = optionsAccessor.Value;
         _httpClient = httpClient;
         _logger = loggerFactory.CreateLogger(GetType());
         _configuration = configuration;
@@ -51,7 +48,6 @@ public abstract class RestHttpClientFromOptions<TOptions> where TOptions : class
 
         return new RestHttpClientResult<T>
         {
-            StatusCode = response.StatusCode,
             ResultObject = (await response.Content.ReadFromJsonAsync<T>(_serializerOptions, cancellationTokenSource.Token))!
         };
     }

@@ -20,7 +20,5 @@ public class RestHttpClientHeaderOptions
 
 public class RestHttpClientResult<T>
 {
-    public System.Net.HttpStatusCode StatusCode { get; init; }
-
     public T ResultObject { get; init; }
 }
