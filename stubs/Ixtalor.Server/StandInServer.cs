@@ -1,3 +1,4 @@
+// Stand-in for the servers the agent talks to (scheduler, collector, agents API, Consul); Program.cs says more.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
@@ -261,6 +262,6 @@ public class StreamDataCollector(Collected collected) : StreamDataCollectorServi
             collected.Records.Enqueue(entry);
         }
 
-        return Task.FromResult(new AggregateResponse { Count = records.Count });
+        return Task.FromResult(new AggregateResponse());
     }
 }

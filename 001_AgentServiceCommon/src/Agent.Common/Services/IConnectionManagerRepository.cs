@@ -14,11 +14,6 @@ public interface IConnectionManagerRepository
     Task<ConnectionManager> Get();
 
     /// <summary>
-    /// Gets the manager for an API version.
-    /// </summary>
-    ConnectionManager Get(Version version);
-
-    /// <summary>
     /// The manager that runs without the scheduler.
     /// </summary>
     ConnectionManager Fake { get; }

@@ -7,8 +7,6 @@ namespace Agent.Common.Services;
 /// </summary>
 public interface ITaskExecutor
 {
-    int SlotsCount { get; }
-
     int FreeSlotsCount { get; }
 
     /// <summary>

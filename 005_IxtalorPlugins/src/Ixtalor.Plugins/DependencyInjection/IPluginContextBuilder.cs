@@ -10,8 +10,6 @@ namespace Ixtalor.Plugins.DependencyInjection;
 /// </summary>
 public interface IPluginContextBuilder
 {
-    IServiceCollection Services { get; }
-
     IConfiguration Configuration { get; }
 
     PluginOptions PluginOptions { get; }

@@ -17,8 +17,6 @@ public interface IPluginManager
     /// <exception cref="Exceptions.PluginNotFoundException">No such plugin, or it is blacklisted.</exception>
     PluginInfo GetPluginByCommand(string command);
 
-    void AddPlugin(PluginInfo plugin);
-
     void AddPlugins(IEnumerable<PluginInfo> plugins);
 
     Task<IDictionary<string, object>> RunPlugin(

@@ -5,8 +5,6 @@ namespace Agent.Common.Models.AgentTaskArtifacts;
 /// </summary>
 public class AgentTaskArtifact
 {
-    public string? Name { get; set; }
-
     public string? Type { get; set; }
 
     public object? Data { get; set; }

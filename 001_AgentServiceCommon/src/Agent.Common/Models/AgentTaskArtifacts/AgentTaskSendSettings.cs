@@ -5,7 +5,5 @@ namespace Agent.Common.Models.AgentTaskArtifacts;
 /// </summary>
 public class AgentTaskSendSettings
 {
-    public bool System { get; set; }
-
     public ApiRequestSettings? Api { get; set; }
 }

@@ -1,5 +1,4 @@
 using Ixtalor.YamlEngine.Models;
-using Ixtalor.YamlEngine.Models.Yaml;
 
 namespace Ixtalor.YamlEngine.Services.Abstract;
 
@@ -23,10 +22,4 @@ public interface IYamlEngine
         IDictionary<string, object> variables,
         IReadOnlyDictionary<string, object> systemParams,
         CancellationToken cancellationToken = default);
-
-    /// <summary>
-    /// Parses and validates a script.
-    /// </summary>
-    /// <exception cref="Exceptions.YamlValidationException">The script is not valid.</exception>
-    YamlActions ParseScript(string script);
 }
