@@ -35,9 +35,16 @@ public class TaskLoggerProvider : ILoggerProvider, ISupportExternalScope
         _ => AgentLogLineTypes.Info
     };
 
-    private class TaskLogger(TaskLoggerProvider provider) : ILogger
+    private class TaskLogger : ILogger
     {
-        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => provider._scopeProvider.Push(state);
+        private readonly TaskLoggerProvider _provider;
+
+        public TaskLogger(TaskLoggerProvider provider)
+        {
+            _provider = provider;
+        }
+
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => _provider._scopeProvider.Push(state);
 
         public bool IsEnabled(LogLevel logLevel) => logLevel != LogLevel.None;
 
@@ -45,7 +52,7 @@ public class TaskLoggerProvider : ILoggerProvider, ISupportExternalScope
             Func<TState, Exception?, string> formatter)
         {
             Guid? taskEventId = null;
-            provider._scopeProvider.ForEachScope((scope, _) =>
+            _provider._scopeProvider.ForEachScope((scope, _) =>
             {
                 if (scope is IEnumerable<KeyValuePair<string, object>> values
                     && values.FirstOrDefault(x => x.Key == AppConstants.Logging.TaskEventId).Value is Guid id)
@@ -60,7 +67,7 @@ public class TaskLoggerProvider : ILoggerProvider, ISupportExternalScope
                 message += $" {exception.Message}";
             }
 
-            provider._logBuffer.AddLog(taskEventId, message, ToLogLineType(logLevel), DateTimeOffset.Now);
+            _provider._logBuffer.AddLog(taskEventId, message, ToLogLineType(logLevel), DateTimeOffset.Now);
         }
     }
 }
