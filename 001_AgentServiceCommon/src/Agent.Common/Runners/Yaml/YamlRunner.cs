@@ -68,11 +68,13 @@ public class YamlRunner : IRunner
         }
 
         engine.OnBeforeJobRun += (_, args) => _logger.LogInformation("Job {JobName} was started.", args.JobName);
-        engine.OnAfterJobRun += (_, args) => _logger.LogInformation("Job {JobName} ended: {Result}. {Message}",
+        engine.OnAfterJobRun += (_, args) => _logger.LogInformation(
+            args.Message == null ? "Job {JobName} ended: {Result}." : "Job {JobName} ended: {Result}. {Message}",
             args.JobName, args.Result, args.Message);
         engine.OnBeforeStepRun += (_, args) => _logger.LogInformation("Step {StepName} of job {JobName} was started.",
             args.StepName, args.JobName);
-        engine.OnAfterStepRun += (_, args) => _logger.LogInformation("Step {StepName} of job {JobName} ended: {Result}. {Message}",
+        engine.OnAfterStepRun += (_, args) => _logger.LogInformation(
+            args.Message == null ? "Step {StepName} of job {JobName} ended: {Result}." : "Step {StepName} of job {JobName} ended: {Result}. {Message}",
             args.StepName, args.JobName, args.Result, args.Message);
 
         return engine;
