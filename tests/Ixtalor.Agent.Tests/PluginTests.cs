@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using Ixtalor.Plugins.Abstractions.Exceptions;
 using Ixtalor.Plugins.Exceptions;
 using Ixtalor.Plugins.Services;
@@ -8,11 +7,10 @@ using Microsoft.Extensions.Hosting;
 
 namespace Ixtalor.Agent.Tests;
 
-[Collection(nameof(StandInServerFixture))]
-public class PluginTests(StandInServerFixture server)
+public class PluginTests
 {
     [Fact]
-    public async Task PluginsFolder_IsLoadedByTheHost_AndHttpPluginRuns()
+    public async Task PluginsFolder_IsLoadedByTheHost_AndBlacklistedOrUnconfiguredPluginsAreRefused()
     {
         using var host = Host.CreateDefaultBuilder()
             .ConfigureServices((context, services) => services.AddPluginLoaderContext(context.Configuration, x =>
@@ -29,18 +27,7 @@ public class PluginTests(StandInServerFixture server)
         Assert.Throws<PluginNotFoundException>(() => manager.GetPluginByCommand("udp"));
         Assert.Throws<PluginNotFoundException>(() => manager.GetPluginByCommand("ftp"));
 
-        var httpPlugin = manager.GetPluginByCommand("httpPlugin");
-        var outputs = await manager.RunPlugin(httpPlugin, new Dictionary<string, object>
-        {
-            ["url"] = server.BaseUri + "api/pl/agents/scheduler/version",
-            ["insecure"] = "true",
-            ["taskId"] = 7L
-        }, []);
-
-        Assert.Equal(200, ((JsonNode)outputs["statusCode"]).GetValue<int>());
-        Assert.Equal("1.1.0", ((JsonNode)outputs["responseData"])["version"]!.GetValue<string>());
-        Assert.NotNull(outputs["headers"]);
         await Assert.ThrowsAsync<PluginNotConfiguredException>(() =>
-            manager.RunPlugin(httpPlugin, new Dictionary<string, object>(), []));
+            manager.RunPlugin(manager.GetPluginByCommand("httpPlugin"), new Dictionary<string, object>(), []));
     }
 }

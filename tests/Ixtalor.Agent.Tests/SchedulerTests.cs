@@ -1,5 +1,7 @@
 using System.Net.Http.Json;
+using App.Metrics;
 using Ixtalor.Core.Models.Agents.Scheduler;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Ixtalor.Agent.Tests;
 
@@ -19,6 +21,19 @@ public class SchedulerTests(StandInServerFixture fixture)
         var echo = await fixture.RunTask(new { script = "jobs:\n  - name: greet\n    steps:\n      - run: echo hi" });
         Assert.Equal(AgentTaskExecutingStatuses.Completed, echo.Status);
         Assert.Contains("Job greet was started.", echo.Output);
+        Assert.EndsWith("Job greet ended: Success.", echo.Output);
+        var console = new StringWriter();
+        var stdout = Console.Out;
+        Console.SetOut(console);
+        try
+        {
+            await Task.WhenAll(fixture.Agent.Services.GetRequiredService<IMetricsRoot>().ReportRunner.RunAllAsync());
+        }
+        finally
+        {
+            Console.SetOut(stdout);
+        }
+        Assert.Contains("Tasks received", console.ToString());
 
         var response = await fixture.Client.PostAsJsonAsync("control/tasks", new { script = "jobs:\n  - steps:\n      - run: sleep 30" });
         var sleeping = (await response.Content.ReadFromJsonAsync<Dictionary<string, Guid>>())!["id"];
@@ -32,9 +47,10 @@ public class SchedulerTests(StandInServerFixture fixture)
         await Task.Delay(500);
         var plugin = await fixture.RunTask(new
         {
-            script = $"jobs:\n  - steps:\n      - plugin: httpPlugin\n        with:\n          url: {fixture.BaseUri}api/pl/agents/scheduler/version\n          insecure: true\n        store:\n          code: \"{{{{ _outputs.statusCode }}}}\""
+            script = $"jobs:\n  - steps:\n      - plugin: httpPlugin\n        with:\n          url: {fixture.BaseUri}api/pl/agents/scheduler/version\n          insecure: true\n        store:\n          code: \"{{{{ _outputs.statusCode }}}}\"\n          version: \"{{{{ _outputs.responseData.version }}}}\""
         });
         Assert.Equal("200", plugin.StoredValues["code"]?.ToString());
+        Assert.Equal("1.1.0", plugin.StoredValues["version"]?.ToString());
 
         await StandInServerFixture.WaitFor(() => fixture.Collected.AgentLogs.Any(x => x.Value.StartsWith("The agent was registered")));
     }

@@ -52,28 +52,37 @@ public sealed class StandInServerFixture : IAsyncLifetime
             CopyPlugin(plugin);
         }
 
-        var config = Path.Combine(AgentDirectory, "monitoring-agent.conf");
+        Agent = (await StartAgent(AgentDirectory, AgentName, BaseUri, Path.Combine(AgentDirectory, "plugins"), _stop.Token)).Host;
+        await WaitFor(() => Collected.Agents.Values.Any(x => x.Name == AgentName));
+    }
+
+    /// <summary>
+    /// Starts a default agent in its folder, as the program does, with the settings that the tests share.
+    /// </summary>
+    public static async Task<(IHost Host, Task Run)> StartAgent(string directory, string name, string baseUri, string pluginsPath,
+        CancellationToken cancellationToken)
+    {
+        var config = Path.Combine(directory, "monitoring-agent.conf");
         await File.WriteAllTextAsync(config, $"""
-            BaseUri = {BaseUri}
+            BaseUri = {baseUri}
             ApiKey = test-key
-            FileStorage = {AgentDirectory}
+            FileStorage = {directory}
             [Agent]
-            Name = {AgentName}
+            Name = {name}
             SlotsCount = 3
             [Plugins]
-            CSharpPath = {AgentDirectory}/plugins
+            CSharpPath = {pluginsPath}
             [WorkConfigs]
-            Path = {AgentDirectory}/work-configs
+            Path = {directory}/work-configs
             [Buffer]
-            BufferPath = {AgentDirectory}/buffer
+            BufferPath = {directory}/buffer
             FlushTime = 00:00:00.200
             [Logging]
             SendInterval = 00:00:00.200
             """);
         var launcher = new DefaultAgentLauncher();
-        Agent = launcher.GetBuilder([], config).ConfigureServices().Build();
-        _ = launcher.Start(Agent, _stop.Token);
-        await WaitFor(() => Collected.Agents.Values.Any(x => x.Name == AgentName));
+        var host = launcher.GetBuilder([], config).ConfigureServices().Build();
+        return (host, launcher.Start(host, cancellationToken));
     }
 
     /// <summary>

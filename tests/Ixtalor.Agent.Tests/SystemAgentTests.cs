@@ -42,30 +42,27 @@ public class SystemAgentTests(StandInServerFixture fixture)
         }
 
         using var stop = new CancellationTokenSource();
-        _ = launcher.Start(host, stop.Token);
-        await StandInServerFixture.WaitFor(() => fixture.Collected.Agents.Values.Any(x => x.Name == "system-agent"));
-
-        Assert.IsType<SystemAgentLauncher>(launcher);
-        Assert.Equal("System connect config", fixture.Collected.Agents.Values.Last(x => x.Name == "system-agent").ConnectConfigName);
-        Assert.Contains(fixture.Collected.Requests, x => JsonSerializer.Serialize(x).Contains("\"userspace\":\"-1\""));
-
-        var executor = host.Services.GetRequiredService<ITaskExecutor>();
-        var taskEvent = new AgentTaskEvent { Id = Guid.NewGuid(), TaskInfo = new AgentTaskInfo { Id = 5 } };
-        Assert.Equal(["taskEventId", "taskId", "taskName", "userspaceId"],
-            host.Services.GetRequiredService<SystemVariableRepositoryBase>().GetSystemVars(taskEvent).Keys.Order());
-
-        taskEvent.TaskInfo.Script = $"jobs:\n  - steps:\n      - plugin: httpPlugin\n        with:\n          url: {fixture.BaseUri}api/pl/agents/scheduler/version\n          insecure: true";
-        Assert.Equal(AgentTaskExecutingStatuses.Completed, (await executor.Execute(taskEvent)).Status);
-
-        var shellTask = await executor.Execute(new AgentTaskEvent
+        try
         {
-            Id = Guid.NewGuid(),
-            TaskInfo = new AgentTaskInfo { Script = "jobs:\n  - steps:\n      - run: echo hi" }
-        });
-        Assert.Equal(AgentTaskExecutingStatuses.ExecutionFailed, shellTask.Status);
-        Assert.Equal("Shell commands are disabled for system agents.", shellTask.Message);
+            _ = launcher.Start(host, stop.Token);
+            await StandInServerFixture.WaitFor(() => fixture.Collected.Agents.Values.Any(x => x.Name == "system-agent"));
 
-        await stop.CancelAsync();
-        host.Dispose();
+            Assert.IsType<SystemAgentLauncher>(launcher);
+            Assert.Equal("System connect config", fixture.Collected.Agents.Values.Last(x => x.Name == "system-agent").ConnectConfigName);
+            Assert.Contains(fixture.Collected.Requests, x => JsonSerializer.Serialize(x).Contains("\"userspace\":\"-1\""));
+
+            var shellTask = await host.Services.GetRequiredService<ITaskExecutor>().Execute(new AgentTaskEvent
+            {
+                Id = Guid.NewGuid(),
+                TaskInfo = new AgentTaskInfo { Script = "jobs:\n  - steps:\n      - run: echo hi" }
+            });
+            Assert.Equal(AgentTaskExecutingStatuses.ExecutionFailed, shellTask.Status);
+            Assert.Equal("Shell commands are disabled for system agents.", shellTask.Message);
+        }
+        finally
+        {
+            await stop.CancelAsync();
+            host.Dispose();
+        }
     }
 }

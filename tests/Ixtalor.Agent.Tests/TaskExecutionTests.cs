@@ -1,7 +1,6 @@
 using System.Text.Json.Nodes;
 using Agent.Common.Exceptions;
 using Agent.Common.Services;
-using App.Metrics;
 using Ixtalor.Core.Models.Agents.Scheduler;
 using Ixtalor.Core.Models.Agents.Scheduler.AgentTaskEvents;
 using Ixtalor.Core.Models.Agents.Scheduler.AgentTasksInfo;
@@ -26,18 +25,6 @@ public class TaskExecutionTests(StandInServerFixture fixture)
     };
 
     [Fact]
-    public async Task ShellScript_Completes_WithItsLogInOutput_AndIsCounted()
-    {
-        var result = await Executor.Execute(Task("jobs:\n  - name: greet\n    steps:\n      - run: echo hi"));
-
-        Assert.Equal(AgentTaskExecutingStatuses.Completed, result.Status);
-        Assert.Contains("[INF] Job greet was started.", result.Output);
-        var counters = fixture.Agent.Services.GetRequiredService<IMetricsRoot>().Snapshot.Get().Contexts
-            .SelectMany(x => x.Counters).Select(x => x.Name);
-        Assert.Contains(counters, x => x.StartsWith("Tasks received"));
-    }
-
-    [Fact]
     public async Task IterativeVariable_RunsOncePerItem_AndReportsSuccess()
     {
         var file = Path.GetTempFileName();
@@ -58,19 +45,12 @@ public class TaskExecutionTests(StandInServerFixture fixture)
     }
 
     [Fact]
-    public async Task TimeoutAndCancel_EndTheTask_AsCancelled()
+    public async Task Timeout_EndsTheTask_AsCancelled()
     {
         var timedOut = await Executor.Execute(Task("jobs:\n  - steps:\n      - run: sleep 20", timeout: 1));
 
-        var sleeping = Task("jobs:\n  - steps:\n      - run: sleep 20");
-        var running = Executor.Execute(sleeping);
-        await System.Threading.Tasks.Task.Delay(500);
-        Executor.CancelTask(sleeping.Id);
-        var cancelled = await running;
-
+        Assert.Equal(AgentTaskExecutingStatuses.ExecutionFailed, timedOut.Status);
         Assert.Equal("Agent task was cancelled.", timedOut.Message);
-        Assert.Equal("Agent task was cancelled.", cancelled.Message);
-        Assert.Equal(AgentTaskExecutingStatuses.ExecutionFailed, cancelled.Status);
     }
 
     [Fact]

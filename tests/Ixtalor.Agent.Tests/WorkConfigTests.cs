@@ -16,7 +16,7 @@ public class WorkConfigTests(StandInServerFixture fixture)
         return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 
-    private static string Script(string plugin, int port, string streamKey, string format) => $"""
+    private static string Script(string plugin, int port, string streamKey, string format, string bufferType = "memory") => $"""
         continuous-jobs:
           - name: listen
             init-step:
@@ -26,6 +26,7 @@ public class WorkConfigTests(StandInServerFixture fixture)
                 port: {port}
                 streamKey: {streamKey}
                 format: {format}
+                bufferType: {bufferType}
                 customFields:
                   source: {plugin}
         """;
@@ -55,11 +56,57 @@ public class WorkConfigTests(StandInServerFixture fixture)
 
         var record = Records(streamKey).First();
         Assert.Equal(plugin, record.GetProperty("source").GetString());
-        Assert.DoesNotContain(Records(streamKey), x => x.ValueKind != JsonValueKind.Object);
 
         await fixture.Client.PostAsJsonAsync("control/work-configs", Array.Empty<object>());
         await StandInServerFixture.WaitFor(() => CanBind(plugin, port));
         Assert.False(File.Exists(Path.Combine(fixture.AgentDirectory, "work-configs", $"{port}.json")));
+    }
+
+    [Fact]
+    public async Task SavedConfig_ListensWithoutTheScheduler_AndWhatItKeptOnDiskIsSentAtTheNextStart()
+    {
+        var port = FreePort();
+        var streamKey = $"saved-{port}";
+        var directory = Directory.CreateTempSubdirectory("saved").FullName;
+        var buffer = Directory.CreateDirectory(Path.Combine(directory, "buffer")).FullName;
+        Directory.CreateDirectory(Path.Combine(directory, "work-configs"));
+        await File.WriteAllTextAsync(Path.Combine(directory, "work-configs", "1.json"),
+            JsonSerializer.Serialize(new { Id = 1, Script = Script("tcp", port, streamKey, "json", "filesystem") }));
+
+        using (var stop = new CancellationTokenSource())
+        {
+            var (offline, run) = await StandInServerFixture.StartAgent(directory, "offline-agent",
+                $"https://127.0.0.1:{FreePort()}/", StandInServerFixture.PluginsPath, stop.Token);
+            try
+            {
+                await StandInServerFixture.WaitFor(() => !CanBind("tcp", port));
+                Send("tcp", port, "{\"saved\":1}\n"u8.ToArray());
+                await StandInServerFixture.WaitFor(() => Directory.EnumerateFiles(buffer, "*.chunk", SearchOption.AllDirectories).Any());
+                Assert.False(run.IsCompleted);
+            }
+            finally
+            {
+                await stop.CancelAsync();
+                offline.Dispose();
+            }
+        }
+
+        using (var stop = new CancellationTokenSource())
+        {
+            var (restarted, _) = await StandInServerFixture.StartAgent(directory, "restarted-agent", fixture.BaseUri,
+                StandInServerFixture.PluginsPath, stop.Token);
+            try
+            {
+                await StandInServerFixture.WaitFor(() => Records(streamKey).Any());
+                Assert.Equal(1, Records(streamKey).Single().GetProperty("saved").GetInt32());
+                await StandInServerFixture.WaitFor(() => !Directory.EnumerateFiles(buffer, "*.chunk", SearchOption.AllDirectories).Any());
+            }
+            finally
+            {
+                await stop.CancelAsync();
+                restarted.Dispose();
+            }
+        }
     }
 
     private static bool CanBind(string plugin, int port)

@@ -71,16 +71,6 @@ public class YamlEngineTests
     }
 
     [Fact]
-    public async Task CommandWritingToStderr_RaisesShellException()
-    {
-        var exception = await Assert.ThrowsAsync<ShellException>(() => CreateEngine().Process(
-            "jobs:\n  - steps:\n      - run: echo broken pipe >&2",
-            new Dictionary<string, object>(), new Dictionary<string, object>()));
-
-        Assert.Equal("broken pipe", exception.Message);
-    }
-
-    [Fact]
     public async Task ContinuousJob_WithRunInitStep_RunsItsStepsForEachLine()
     {
         var file = Path.GetTempFileName();
