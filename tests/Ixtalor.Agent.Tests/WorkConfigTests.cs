@@ -70,6 +70,7 @@ public class WorkConfigTests(StandInServerFixture fixture)
         var directory = Directory.CreateTempSubdirectory("saved").FullName;
         var buffer = Directory.CreateDirectory(Path.Combine(directory, "buffer")).FullName;
         Directory.CreateDirectory(Path.Combine(directory, "work-configs"));
+        bool HasChunkFiles() => Directory.EnumerateFiles(buffer, "*.chunk", SearchOption.AllDirectories).Any();
         await File.WriteAllTextAsync(Path.Combine(directory, "work-configs", "1.json"),
             JsonSerializer.Serialize(new { Id = 1, Script = Script("tcp", port, streamKey, "json", "filesystem") }));
 
@@ -81,7 +82,7 @@ public class WorkConfigTests(StandInServerFixture fixture)
             {
                 await StandInServerFixture.WaitFor(() => !CanBind("tcp", port));
                 Send("tcp", port, "{\"saved\":1}\n"u8.ToArray());
-                await StandInServerFixture.WaitFor(() => Directory.EnumerateFiles(buffer, "*.chunk", SearchOption.AllDirectories).Any());
+                await StandInServerFixture.WaitFor(HasChunkFiles);
                 Assert.False(run.IsCompleted);
             }
             finally
@@ -99,7 +100,7 @@ public class WorkConfigTests(StandInServerFixture fixture)
             {
                 await StandInServerFixture.WaitFor(() => Records(streamKey).Any());
                 Assert.Equal(1, Records(streamKey).Single().GetProperty("saved").GetInt32());
-                await StandInServerFixture.WaitFor(() => !Directory.EnumerateFiles(buffer, "*.chunk", SearchOption.AllDirectories).Any());
+                await StandInServerFixture.WaitFor(() => !HasChunkFiles());
             }
             finally
             {
