@@ -15,7 +15,7 @@ internal class PluginManager : IPluginManager
     public PluginManager(IEnumerable<PluginInfo> plugins)
     {
         _plugins = plugins
-            .GroupBy(x => x.PluginTask.Name)
+            .GroupBy(x => x.PluginTask.Command)
             .Select(x => x.First())
             .ToDictionary(x => x.PluginTask.Command);
     }
