@@ -125,7 +125,7 @@ namespace Ixtalor.YamlEngine.Services.Implementation
 
                             foreach (KeyValuePair<string, object> outputVar in stepStoreValues)
                             {
-                                storedValues.AddOrUpdate(outputVar.Key, outputVar.Value, (key, value) => storedValues[key] = value);
+                                storedValues.AddOrUpdate(outputVar.Key, outputVar.Value, (key, value) => outputVar.Value);
                             }
                         }
                     }, cancellationToken);
@@ -264,7 +264,7 @@ namespace Ixtalor.YamlEngine.Services.Implementation
             IDictionary<string, string> envVars = actions.Env;
 
             List<Task> tasks = new List<Task>();
-            List<Exception> exceptions = new List<Exception>();
+            ConcurrentBag<Exception> exceptions = new ConcurrentBag<Exception>();
 
             foreach (YamlContinuousJob job in jobs)
             {
@@ -471,8 +471,10 @@ namespace Ixtalor.YamlEngine.Services.Implementation
 
             if (initStep.Run != null)
             {
+                SemaphoreSlim callbackLock = new SemaphoreSlim(1, 1);
                 Action<ShellResult> callback = async (ShellResult shellResult) =>
                 {
+                    await callbackLock.WaitAsync();
                     try
                     {
                         if (!string.IsNullOrEmpty(shellResult.Error))
@@ -517,6 +519,10 @@ namespace Ixtalor.YamlEngine.Services.Implementation
                     {
                         // the callback is async void: what it throws would end the process
                         _logger.LogError(ex, "Continuous job {JobName} failed on an output line.", job.Name);
+                    }
+                    finally
+                    {
+                        callbackLock.Release();
                     }
                 };
 
@@ -694,7 +700,8 @@ namespace Ixtalor.YamlEngine.Services.Implementation
                 filesToZip.AddRange(filePaths);
             }
 
-            string zippedFilePath = Path.Combine(_fileStoragePath, $"task_artifact_{DateTimeOffset.Now:yyyy_MM_dd_HH_mm_ss}.zip");
+            string zippedFilePath = Path.Combine(_fileStoragePath, $"task_artifact_{DateTimeOffset.Now:yyyy_MM_dd_HH_mm_ss}_{Guid.NewGuid():N}.zip");
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(zippedFilePath))!);
 
             using ZipArchive archive = ZipFile.Open(zippedFilePath, ZipArchiveMode.Create);
             foreach (string filePath in filesToZip)

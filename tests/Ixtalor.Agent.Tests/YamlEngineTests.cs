@@ -2,15 +2,16 @@ using Ixtalor.YamlEngine;
 using Ixtalor.YamlEngine.Exceptions;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
 
 namespace Ixtalor.Agent.Tests;
 
 public class YamlEngineTests
 {
-    private static Ixtalor.YamlEngine.Services.IYamlEngineContext CreateEngine()
+    private static Ixtalor.YamlEngine.Services.IYamlEngineContext CreateEngine(string fileStorage = "")
     {
         var services = new ServiceCollection().AddLogging();
-        services.AddYamlEngine(new ConfigurationBuilder().Build(), _ => { });
+        services.AddYamlEngine(new ConfigurationBuilder().Build(), x => x.FileStorage = fileStorage);
         return services.BuildServiceProvider().GetRequiredService<YamlEngineContextFactory>().CreateContext();
     }
 
@@ -46,16 +47,53 @@ public class YamlEngineTests
                   - run: printf 42
                     store:
                       answer: "{{ _outputs.shell }}"
+                artifacts:
+                  - type: logs
+                    data: "{{ names }}"
             """;
 
-        var result = await CreateEngine().Process(script, new Dictionary<string, object> { ["level"] = 3 },
+        var result = await CreateEngine().Process(script,
+            new Dictionary<string, object> { ["level"] = 3, ["names"] = new[] { "ann", "bob" } },
             new Dictionary<string, object>());
 
         Assert.Equal("HELLO WORLD", result.StoredValues["said"]);
         Assert.Equal("world", result.StoredValues["who"]);
         Assert.Equal("3", result.StoredValues["level"]?.ToString());
         Assert.Equal("42", result.StoredValues["answer"]);
-        Assert.Equal("hello world!", Assert.Single(result.Artifacts).Data);
+        Assert.Collection(result.Artifacts,
+            x => Assert.Equal("hello world!", x.Data),
+            x => Assert.Equal(["ann", "bob"], JArray.Parse(x.Data!.ToString()!).Values<string>()));
+    }
+
+    [Fact]
+    public async Task JobsStoringOneKey_KeepTheLaterValue_AndZipTheirPathsApart()
+    {
+        var storage = Path.Combine(Directory.CreateTempSubdirectory("storage").FullName, "artifacts");
+        var paths = Directory.CreateTempSubdirectory("paths").FullName;
+        await File.WriteAllTextAsync(Path.Combine(paths, "report.txt"), "done");
+        var script = $$"""
+            jobs:
+              - steps:
+                  - run: echo early
+                store:
+                  who: first
+                artifacts:
+                  - type: report
+                    paths: [{{paths}}]
+              - steps:
+                  - run: sleep 1
+                store:
+                  who: second
+                artifacts:
+                  - type: report
+                    paths: [{{paths}}]
+            """;
+
+        var result = await CreateEngine(storage).Process(script, new Dictionary<string, object>(),
+            new Dictionary<string, object>());
+
+        Assert.Equal("second", result.StoredValues["who"]);
+        Assert.Equal(2, result.Artifacts.SelectMany(x => x.Files).Distinct().Count(File.Exists));
     }
 
     [Theory]
@@ -78,9 +116,9 @@ public class YamlEngineTests
             continuous-jobs:
               - name: lines
                 init-step:
-                  run: printf 'a\nb\nc\n'
+                  run: printf '3\n2\n1\n'
                 steps:
-                  - run: echo "{{ outputs.shell }}" >> {{{file}}}
+                  - run: sleep 0.{{ outputs.shell }}; echo "{{ outputs.shell }}" >> {{{file}}}
             """;
         using var cancellation = new CancellationTokenSource();
 
@@ -93,6 +131,6 @@ public class YamlEngineTests
         cancellation.Cancel();
         await run;
 
-        Assert.Equal(["a", "b", "c"], File.ReadAllLines(file).Take(3).Order());
+        Assert.Equal(["3", "2", "1"], File.ReadAllLines(file).Take(3));
     }
 }

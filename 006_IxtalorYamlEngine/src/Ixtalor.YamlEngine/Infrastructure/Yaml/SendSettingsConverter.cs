@@ -35,6 +35,11 @@ internal class SendSettingsConverter : IYamlTypeConverter
             return result;
         }
 
+        while (!parser.TryConsume<YamlDotNet.Core.Events.MappingEnd>(out _))
+        {
+            parser.SkipThisAndNestedEvents();
+        }
+
         return result;
     }
 
