@@ -13,7 +13,7 @@ public class TaskExecutionTests(StandInServerFixture fixture)
 {
     private ITaskExecutor Executor => fixture.Agent.Services.GetRequiredService<ITaskExecutor>();
 
-    private static AgentTaskEvent Task(string script, int? timeout = null, params AgentTaskVariable[] variables) => new()
+    internal static AgentTaskEvent Task(string script, int? timeout = null, params AgentTaskVariable[] variables) => new()
     {
         Id = Guid.NewGuid(),
         TaskInfo = new AgentTaskInfo
@@ -51,6 +51,21 @@ public class TaskExecutionTests(StandInServerFixture fixture)
 
         Assert.Equal(AgentTaskExecutingStatuses.ExecutionFailed, timedOut.Status);
         Assert.Equal("Agent task was cancelled.", timedOut.Message);
+    }
+
+    [Fact]
+    public async Task TaskThatCannotStart_GivesItsSlotBack()
+    {
+        var free = Executor.FreeSlotsCount;
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Executor.Execute(Task("jobs:\n  - steps:\n      - run: echo {{ a }}", null,
+            new AgentTaskVariable { Name = "a", Value = new JsonArray(1, 2), Iterative = true },
+            new AgentTaskVariable { Name = "b", Value = new JsonArray(3, 4), Iterative = true })));
+        var continuous = Task("continuous-jobs:\n  - steps:\n      - run: echo a");
+        continuous.TaskInfo.ScriptType = (AgentTaskScriptTypes)1;
+        await Assert.ThrowsAsync<NotImplementedException>(() => Executor.ExecuteContinuously(continuous));
+
+        Assert.Equal(free, Executor.FreeSlotsCount);
     }
 
     [Fact]

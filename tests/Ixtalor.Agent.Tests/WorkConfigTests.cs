@@ -3,6 +3,8 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Net.Http.Json;
+using Agent.Common.Services;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Ixtalor.Agent.Tests;
 
@@ -108,6 +110,27 @@ public class WorkConfigTests(StandInServerFixture fixture)
                 restarted.Dispose();
             }
         }
+    }
+
+    [Fact]
+    public async Task ConfigThatEnded_StartsAgain_WhenTheSameSetIsPushed()
+    {
+        var executor = fixture.Agent.Services.GetRequiredService<ITaskExecutor>();
+        var port = FreePort();
+        var configs = new[] { new { id = port, name = "tcp", script = Script("tcp", port, $"again-{port}", "json") } };
+        var sleeping = Enumerable.Range(0, executor.FreeSlotsCount)
+            .Select(_ => TaskExecutionTests.Task("jobs:\n  - steps:\n      - run: sleep 20")).ToList();
+        var running = sleeping.Select(executor.Execute).ToList();
+
+        await fixture.Client.PostAsJsonAsync("control/work-configs", configs);
+        await StandInServerFixture.WaitFor(() => fixture.Collected.AgentLogs.Any(x => x.Value.StartsWith($"Work config {port} ended")));
+        sleeping.ForEach(x => executor.CancelTask(x.Id));
+        await Task.WhenAll(running);
+
+        await fixture.Client.PostAsJsonAsync("control/work-configs", configs);
+        await StandInServerFixture.WaitFor(() => !CanBind("tcp", port));
+        await fixture.Client.PostAsJsonAsync("control/work-configs", Array.Empty<object>());
+        await StandInServerFixture.WaitFor(() => CanBind("tcp", port));
     }
 
     private static bool CanBind(string plugin, int port)

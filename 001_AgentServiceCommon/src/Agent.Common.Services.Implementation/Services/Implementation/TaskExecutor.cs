@@ -79,66 +79,72 @@ namespace Agent.Common.Services.Implementation
             var defaultTimeout = taskEvent.TaskInfo.Storage<CommonTaskConfiguration>().GetTaskTimeout(_defaultTimeout);
             using var cancellationTokenSource = OccupySlot(taskEvent.Id, defaultTimeout);
 
-            _metrics.IncrementTasksReceived("DefaultItem");
-
-            using var scope = _serviceScopeFactory.CreateScope();
-            var provider = scope.ServiceProvider;
-            using var _ = _logger.BeginScope(new Dictionary<string, object>
+            try
             {
-                ["TaskEventId"] = taskEvent.Id,
-            });
-            using var __ = _logger.BeginScope("TaskEventId {TaskEventId}", taskEvent.Id);
-            _logger.LogDebug("Executing {ScriptType}:\n{Script}",
-                taskEvent.TaskInfo.ScriptType,
-                taskEvent.TaskInfo.Script
-            );
+                _metrics.IncrementTasksReceived("DefaultItem");
 
-            var iterativeVarCount = taskEvent.TaskInfo.Variables.Count(x => x.Iterative && x.Value != null && x.Value is JsonArray);
-            if (iterativeVarCount > 1)
-            {
-                throw new InvalidOperationException("Multiple iterative variables are not supported.");
-            }
-
-            var runner = GetRunner(provider, taskEvent.TaskInfo.ScriptType);
-            var taskArtifactSender = provider.GetRequiredService<ITaskArtifactSender>();
-            var sw = new Stopwatch();
-            sw.Start();
-            RunnerResult? runnerResult = null;
-            await _metrics.MeasureTasksPreprocessingTimeAsync(async () =>
-            {
-                runnerResult = await RunnerProcess(taskEvent, async () =>
+                using var scope = _serviceScopeFactory.CreateScope();
+                var provider = scope.ServiceProvider;
+                using var _ = _logger.BeginScope(new Dictionary<string, object>
                 {
-                    var result = iterativeVarCount > 0
-                    ? await IterativeProcess(runner, taskEvent, cancellationTokenSource.Token)
-                    : await runner.Process(taskEvent, cancellationTokenSource.Token);
-
-                    await taskArtifactSender.SendArtifacts(
-                    taskEvent.TaskInfo.UserspaceId,
-                    taskEvent.TaskInfo.HolderInfo,
-                    result.Artifacts,
-                    cancellationTokenSource.Token
+                    ["TaskEventId"] = taskEvent.Id,
+                });
+                using var __ = _logger.BeginScope("TaskEventId {TaskEventId}", taskEvent.Id);
+                _logger.LogDebug("Executing {ScriptType}:\n{Script}",
+                    taskEvent.TaskInfo.ScriptType,
+                    taskEvent.TaskInfo.Script
                 );
 
-                    return result;
+                var iterativeVarCount = taskEvent.TaskInfo.Variables.Count(x => x.Iterative && x.Value != null && x.Value is JsonArray);
+                if (iterativeVarCount > 1)
+                {
+                    throw new InvalidOperationException("Multiple iterative variables are not supported.");
+                }
+
+                var runner = GetRunner(provider, taskEvent.TaskInfo.ScriptType);
+                var taskArtifactSender = provider.GetRequiredService<ITaskArtifactSender>();
+                var sw = new Stopwatch();
+                sw.Start();
+                RunnerResult? runnerResult = null;
+                await _metrics.MeasureTasksPreprocessingTimeAsync(async () =>
+                {
+                    runnerResult = await RunnerProcess(taskEvent, async () =>
+                    {
+                        var result = iterativeVarCount > 0
+                        ? await IterativeProcess(runner, taskEvent, cancellationTokenSource.Token)
+                        : await runner.Process(taskEvent, cancellationTokenSource.Token);
+
+                        await taskArtifactSender.SendArtifacts(
+                        taskEvent.TaskInfo.UserspaceId,
+                        taskEvent.TaskInfo.HolderInfo,
+                        result.Artifacts,
+                        cancellationTokenSource.Token
+                    );
+
+                        return result;
+                    });
                 });
-            });
 
-            if (runnerResult!.Event.Status == AgentTaskExecutingStatuses.ExecutionFailed)
-            {
-                _metrics.IncrementTasksFailed("DefaultItem");
-            }
-            else
-            {
-                _metrics.IncrementTasksProcessed("DefaultItem");
-            }
+                if (runnerResult!.Event.Status == AgentTaskExecutingStatuses.ExecutionFailed)
+                {
+                    _metrics.IncrementTasksFailed("DefaultItem");
+                }
+                else
+                {
+                    _metrics.IncrementTasksProcessed("DefaultItem");
+                }
 
-            var resultEvent = runnerResult!.Event;
-            resultEvent.Output = _logBuffer.GetOutput(taskEvent.Id);
-            resultEvent.Compress();
-            sw.Stop();
-            _logger.LogDebug("Elapsed time: {ElapsedMilliseconds} ms.", sw.ElapsedMilliseconds);
-            FreeSlot(taskEvent.Id);
-            return resultEvent;
+                var resultEvent = runnerResult!.Event;
+                resultEvent.Output = _logBuffer.GetOutput(taskEvent.Id);
+                resultEvent.Compress();
+                sw.Stop();
+                _logger.LogDebug("Elapsed time: {ElapsedMilliseconds} ms.", sw.ElapsedMilliseconds);
+                return resultEvent;
+            }
+            finally
+            {
+                FreeSlot(taskEvent.Id);
+            }
         }
 
         public async Task ExecuteContinuously(AgentTaskEvent taskEvent)
@@ -149,9 +155,9 @@ namespace Agent.Common.Services.Implementation
             var provider = scope.ServiceProvider;
             using var _ = _logger.BeginScope(taskEvent.Id);
 
-            var runner = GetRunner(provider, taskEvent.TaskInfo.ScriptType);
             try
             {
+                var runner = GetRunner(provider, taskEvent.TaskInfo.ScriptType);
                 await runner.ProcessContinuously(taskEvent, cancellationTokenSource.Token);
             }
             catch (OperationCanceledException ex)
@@ -164,26 +170,32 @@ namespace Agent.Common.Services.Implementation
                 _logger.LogError(ex, "Error while processing agent task. Details: {Message}", ex.Message);
                 throw;
             }
-            FreeSlot(taskEvent.Id);
+            finally
+            {
+                FreeSlot(taskEvent.Id);
+            }
         }
 
         private CancellationTokenSource OccupySlot(Guid taskEventId, TimeSpan? timeout = null)
         {
-            if (_slots.Count >= _slotsCount)
+            lock (_slots)
             {
-                throw new SlotsOverflowException();
+                if (_slots.Count >= _slotsCount)
+                {
+                    throw new SlotsOverflowException();
+                }
+
+                var cancellationTokenSource = timeout.HasValue
+                    ? new CancellationTokenSource(timeout.Value)
+                    : new CancellationTokenSource();
+
+                if (!_slots.TryAdd(taskEventId, cancellationTokenSource))
+                {
+                    throw new InvalidOperationException("Task is already being processed.");
+                }
+
+                return cancellationTokenSource;
             }
-
-            var cancellationTokenSource = timeout.HasValue
-                ? new CancellationTokenSource(timeout.Value)
-                : new CancellationTokenSource();
-
-            if (!_slots.TryAdd(taskEventId, cancellationTokenSource))
-            {
-                throw new InvalidOperationException("Task is already being processed.");
-            }
-
-            return cancellationTokenSource;
         }
 
         private void FreeSlot(Guid taskEventId)
@@ -198,7 +210,7 @@ namespace Agent.Common.Services.Implementation
 
         private async Task<RunnerResult> IterativeProcess(IRunner runner, AgentTaskEvent taskEvent, CancellationToken cancellationToken)
         {
-            var iterativeVar = taskEvent.TaskInfo.Variables.First(x => x.Iterative);
+            var iterativeVar = taskEvent.TaskInfo.Variables.First(x => x.Iterative && x.Value is JsonArray);
             if (iterativeVar.Value is not JsonArray array)
             {
                 throw new InvalidOperationException($"Iterative variable '{iterativeVar.Name}' is not an array.");

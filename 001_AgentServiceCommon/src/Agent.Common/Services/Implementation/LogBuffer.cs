@@ -64,13 +64,12 @@ namespace Agent.Common.Services.Implementation
             await _semaphore.WaitAsync();
             try
             {
-                var agentLogs = _logs.Select(x => new AgentLog
+                var agentLogs = _logs.Keys.Select(x => new AgentLog
                 {
-                    AgentId = x.Key,
-                    OutputLines = x.Value
+                    AgentId = x,
+                    OutputLines = _logs.TryRemove(x, out var lines) ? lines : new List<AgentLogLine>()
                 }).ToList();
 
-                _logs.Clear();
                 return agentLogs;
             }
             finally

@@ -109,7 +109,7 @@ public class TaskArtifactSender : ITaskArtifactSender
         using var requestCancellationTokenSource = new CancellationTokenSource(_defaultTimeout);
         using var client = _httpClientFactory.CreateClient();
         client.Timeout = _defaultTimeout;
-        var response = await client
+        using var response = await client
             .SendAsync(request, cancellationToken);
         response.EnsureSuccessStatusCode();
     }

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Ixtalor.Core.Models.Agents.Scheduler.AgentTaskEvents;
 using Ixtalor.Core.Models.Agents.Scheduler.AgentTasksInfo;
 using Microsoft.Extensions.Hosting;
@@ -13,7 +14,7 @@ public class WorkConfigToStartQueueHostedService : BackgroundService
     private readonly IWorkConfigToStartQueue _queue;
     private readonly ITaskExecutor _taskExecutor;
     private readonly ILogger<WorkConfigToStartQueueHostedService> _logger;
-    private readonly Dictionary<long, (Guid TaskEventId, string Script)> _running = new();
+    private readonly ConcurrentDictionary<long, (Guid TaskEventId, string Script)> _running = new();
 
     public WorkConfigToStartQueueHostedService(
         IWorkConfigToStartQueue queue,
@@ -38,7 +39,7 @@ public class WorkConfigToStartQueueHostedService : BackgroundService
                     if (!configs.TryGetValue(id, out var config) || config.Script != run.Script)
                     {
                         _logger.LogInformation("Work config {Id} is stopped.", id);
-                        _running.Remove(id);
+                        _running.TryRemove(id, out _);
                         _taskExecutor.CancelTask(run.TaskEventId);
                     }
                 }
@@ -70,6 +71,10 @@ public class WorkConfigToStartQueueHostedService : BackgroundService
         catch (Exception e)
         {
             _logger.LogWarning("Work config {Id} ended. Details: {Message}", taskEvent.TaskInfo.Id, e.Message);
+        }
+        finally
+        {
+            _running.TryRemove(KeyValuePair.Create(taskEvent.TaskInfo.Id, (taskEvent.Id, taskEvent.TaskInfo.Script)));
         }
     }
 }
