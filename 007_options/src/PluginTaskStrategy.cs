@@ -59,7 +59,7 @@ public class PluginTaskStrategy : IPluginTaskCallbackStrategy
 
         var bufferInputSettings = GetBufferInputSettings(config, callback);
         
-        var listener = new TcpListener(new IPEndPoint(config.Listen, config.Port));
+        using var listener = new TcpListener(new IPEndPoint(config.Listen, config.Port));
         listener.Start();
         
         _logger.LogInformation("Listening on TCP port {Port}.", config.Port);
@@ -81,6 +81,10 @@ public class PluginTaskStrategy : IPluginTaskCallbackStrategy
                 {
                     await bufferInput.Write(buffer[..received], cancellationToken);
                 }
+            }
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+            {
+                break;
             }
             catch (Exception exception)
             {
