@@ -53,10 +53,8 @@ public class BufferChunk
 
     public void SetFileInfo(FileInfo fileInfo)
     {
-        var path = fileInfo.FullName;
-        var length = fileInfo.Length;
-        FilePath = path;
-        FileLength = length;
+        FilePath = fileInfo.FullName;
+        FileLength = fileInfo.Length;
     }
 
     public void RemoveFile()

@@ -65,7 +65,7 @@ public class Agent
     /// <summary>
     /// Кол-во слотов
     /// </summary>
-    public int SlotsCount { get; set; } = 2;
+    public int SlotsCount { get; set; } = AppConstants.Defaults.AgentSlotsCount;
 
     /// <summary>
     /// Метки (теги) агента

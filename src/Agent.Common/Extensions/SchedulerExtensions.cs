@@ -3,7 +3,6 @@ using Ixtalor.Core.Models.Agents.Scheduler;
 using Ixtalor.Core.Models.Agents.Scheduler.AgentTasksInfo;
 using Ixtalor.Core.Models.Agents.Scheduler.Logs;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 
 namespace Agent.Common.Extensions;
 
@@ -40,7 +39,7 @@ public static class SchedulerExtensions
         var value = taskInfo.GlobalStorage.Value;
         return value == null
             ? null
-            : JsonSerializer.Deserialize<T>((JsonNode)value,
+            : JsonSerializer.Deserialize<T>(value,
                 options ?? AppConstants.Defaults.SerializerOptions);
     }
 }

@@ -11,11 +11,11 @@ public static class TaskConfigurationExtensions
     {
         if (config == null) return defaultValue;
         
-        TimeSpan workConfigTimeout = defaultValue;
-        var configValueMillisec = config.Timeout;
-        if (configValueMillisec > 0)
-            workConfigTimeout = TimeSpan.FromSeconds(configValueMillisec);
+        TimeSpan taskTimeout = defaultValue;
+        var configValueSeconds = config.Timeout;
+        if (configValueSeconds > 0)
+            taskTimeout = TimeSpan.FromSeconds(configValueSeconds);
 
-        return workConfigTimeout;
+        return taskTimeout;
     }
 }

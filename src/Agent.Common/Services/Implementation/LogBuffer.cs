@@ -51,7 +51,7 @@ namespace Agent.Common.Services.Implementation
                 _aggregatedTaskLogs.AddOrUpdate(
                     output.Key, 
                     aggregatedLog, 
-                    (id, output) => string.Join(Environment.NewLine, output, aggregatedLog)
+                    (id, existingLog) => string.Join(Environment.NewLine, existingLog, aggregatedLog)
                 );
             }
         }

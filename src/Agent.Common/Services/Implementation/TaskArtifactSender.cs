@@ -1,6 +1,7 @@
 using System.Net.Http.Headers;
 using System.Net.Mime;
 using System.Web;
+using Agent.Common.Configuration;
 using Agent.Common.Extensions;
 using Agent.Common.HttpServices;
 using Agent.Common.Models.AgentTaskArtifacts;
@@ -72,8 +73,8 @@ public class TaskArtifactSender : ITaskArtifactSender
 
         var task = artifact.Type switch
         {
-            "logs" => SendLogs(userspaceId, holderInfo, artifact, cancellationToken),
-            "metrics" => SendMetrics(userspaceId, holderInfo, artifact, cancellationToken),
+            AppConstants.Artifacts.Types.Logs => SendLogs(userspaceId, holderInfo, artifact, cancellationToken),
+            AppConstants.Artifacts.Types.Metrics => SendMetrics(userspaceId, holderInfo, artifact, cancellationToken),
             _ => throw new NotSupportedException()
         };
 
@@ -106,7 +107,6 @@ public class TaskArtifactSender : ITaskArtifactSender
             request.Headers.TryAddWithoutValidation(key, value);
         }
 
-        using var requestCancellationTokenSource = new CancellationTokenSource(_defaultTimeout);
         using var client = _httpClientFactory.CreateClient();
         client.Timeout = _defaultTimeout;
         using var response = await client

@@ -46,7 +46,6 @@ namespace Agent.Common.Services.Implementation
             _logBuffer = logBuffer;
             _metrics = metrics;
             _logger = logger;
-            _metrics = metrics;
             _slotsCount = settings.Value.Agent.SlotsCount;
             _defaultTimeout = TimeSpan.FromSeconds(settings.Value.Timeout);
         }
@@ -64,7 +63,7 @@ namespace Agent.Common.Services.Implementation
 
             using (_logger.BeginScope(new Dictionary<string, object>
             {
-                ["TaskEventId"] = taskEventId
+                [AppConstants.Logging.TaskEventId] = taskEventId
             }))
             using (_logger.BeginScope(taskEventId))
             {
@@ -76,8 +75,8 @@ namespace Agent.Common.Services.Implementation
 
         public async Task<AgentTaskResultEvent> Execute(AgentTaskEvent taskEvent)
         {
-            var defaultTimeout = taskEvent.TaskInfo.Storage<CommonTaskConfiguration>().GetTaskTimeout(_defaultTimeout);
-            using var cancellationTokenSource = OccupySlot(taskEvent.Id, defaultTimeout);
+            var timeout = taskEvent.TaskInfo.Storage<CommonTaskConfiguration>().GetTaskTimeout(_defaultTimeout);
+            using var cancellationTokenSource = OccupySlot(taskEvent.Id, timeout);
 
             try
             {
@@ -87,7 +86,7 @@ namespace Agent.Common.Services.Implementation
                 var provider = scope.ServiceProvider;
                 using var _ = _logger.BeginScope(new Dictionary<string, object>
                 {
-                    ["TaskEventId"] = taskEvent.Id,
+                    [AppConstants.Logging.TaskEventId] = taskEvent.Id,
                 });
                 using var __ = _logger.BeginScope("TaskEventId {TaskEventId}", taskEvent.Id);
                 _logger.LogDebug("Executing {ScriptType}:\n{Script}",
