@@ -1,5 +1,6 @@
 namespace Agent.Default.DependencyInjection;
 
+using Agent.Common.Configuration;
 using Agent.Common.DependencyInjection;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
@@ -38,8 +39,8 @@ public static class HostBuilderExtensions
 
                 var configFileName = OperatingSystemHelper.GetCurrentOS() switch
                 {
-                    PlatformID.Win32NT => "appsettings.Windows.ini",
-                    PlatformID.Unix => "appsettings.Linux.ini",
+                    PlatformID.Win32NT => AppConstants.AppsettingsWindowsFile,
+                    PlatformID.Unix => AppConstants.AppsettingsLinuxFile,
                     _ => throw new PlatformNotSupportedException("Operation system is not supported.")
                 };
 
@@ -91,14 +92,14 @@ public static class HostBuilderExtensions
             return configPath;
         }
 
-        var commonConfigPath = Path.Combine(dir, "monitoring-agent.conf");
+        var commonConfigPath = Path.Combine(dir, AppConstants.DefaultAppsettingsFile);
 
         if (File.Exists(commonConfigPath))
         {
             return commonConfigPath;
         }
 
-        var legacyConfigPath = Path.Combine(dir, "ixtalor-agent.conf");
+        var legacyConfigPath = Path.Combine(dir, AppConstants.AppsettingsFile);
 
         if (File.Exists(legacyConfigPath))
         {

@@ -42,7 +42,7 @@ public class DefaultAgentLauncher : IAgentLauncher
                 services.AddSingleton<SystemVariableRepositoryBase, SystemVariableRepository>();
             });
 
-        string? environment = Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT");
+        string? environment = Environment.GetEnvironmentVariable(AppConstants.EnvironmentEnv);
 
         if (!string.IsNullOrWhiteSpace(environment))
         {
