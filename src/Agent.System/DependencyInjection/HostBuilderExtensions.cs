@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using Agent.Common.Abstract;
+using Agent.System.Configuration;
 using Agent.System.HttpServices;
 using Agent.System.HttpServices.Implementation;
 using Microsoft.AspNetCore.Http;
@@ -26,7 +27,7 @@ public static class HostBuilderExtensions
             var httpContext = new DefaultHttpContext();
             httpContext.Request.Headers.Append(
                 "X-Smon-Userspace-Id",
-                ((long)-1).ToString());
+                AppConstants.SystemUserspaceId.ToString());
 
             services.AddSingleton<IHttpContextAccessor>(
                 _ => new HttpContextAccessor
