@@ -18,7 +18,7 @@ public class PluginTaskStrategy : IPluginTaskStrategy
     {
         var config = variables.ToConfig<Config>();
         if (string.IsNullOrWhiteSpace(config.Url))
-            throw new PluginNotConfiguredException((string?)null);
+            throw new PluginNotConfiguredException(null);
 
         using var requestHandler = HttpClientHelper.GetHandler(
             config.Redirects,
