@@ -81,11 +81,11 @@ internal class PluginManager : IPluginManager
         var strategyType = plugin.PluginTask.ProcessorStrategyType;
         var strategyObj = scope.ServiceProvider.GetService(strategyType);
         
-        if (strategyObj is not T type)
+        if (strategyObj is not T strategy)
         {
             throw new PluginStrategyNotFound(strategyType, plugin.PluginTask.Name);
         }
         
-        return type;
+        return strategy;
     }
 }
