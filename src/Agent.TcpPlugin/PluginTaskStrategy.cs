@@ -141,8 +141,7 @@ public class PluginTaskStrategy : IPluginTaskCallbackStrategy
 
     private static byte[] GetSeparator(string value)
     {
-        var result = Regex.Unescape(value);
-        return Encoding.UTF8.GetBytes(result);
+        return Encoding.UTF8.GetBytes(Regex.Unescape(value));
     }
 
     private static void SetCustomFields(JsonObject record, JsonObject customFields)
