@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using Ixtalor.Plugins.Configuration;
 using Ixtalor.ShellProvider.Services;
 using Ixtalor.ShellProvider.Services.Implementation;
 using Ixtalor.YamlEngine;
@@ -7,8 +8,10 @@ using Ixtalor.YamlEngine.Configuration;
 
 namespace Microsoft.Extensions.DependencyInjection
 {
-	public static partial class ServiceCollectionExtensions
+	public static class ServiceCollectionExtensions
 	{
+		public static IServiceCollection AddYamlEngine (this IServiceCollection services, IConfiguration configuration) => AddYamlEngine(services, configuration, (_) => { });
+
 		/// <summary>
 		/// Registers the YAML engine: its options, the plugin loader context, the engine factory and,
 		/// unless the host has its own, the default shell provider.
