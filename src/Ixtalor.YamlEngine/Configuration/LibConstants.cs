@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 namespace Ixtalor.YamlEngine.Configuration;
 
 /// <summary>
-/// Constantant
+/// Constants
 /// </summary>
 internal class LibConstants
 {

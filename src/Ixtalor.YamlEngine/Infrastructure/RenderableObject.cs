@@ -26,9 +26,7 @@ public abstract class RenderableObject
 
         if (propNames.Length != 0) // если указали какие свойства рендерить
         {
-            var tempList = new List<PropertyInfo>();
-            tempList.AddRange(properties.Where(x => propNames.Contains(x.Name)));
-            properties = tempList;
+            properties = properties.Where(x => propNames.Contains(x.Name)).ToList();
         }
 
         var variablesObj = JObject.FromObject(variables, LibConstants.JsonSerializer);
@@ -111,10 +109,10 @@ public abstract class RenderableObject
         var pathExpression = new JsonPathExpressions.JsonPathExpression(path);
         if (!pathExpression.IsStrict)
         {
-            return ((JToken)variablesObj).SelectTokens(path);
+            return variablesObj.SelectTokens(path);
         }
         
-        return ((JToken)variablesObj).SelectToken(path)!;
+        return variablesObj.SelectToken(path)!;
     }
 
     private static string GetValueByLiquidTemplate(RenderablePropertyAttribute attr, string source, JObject variablesObj)

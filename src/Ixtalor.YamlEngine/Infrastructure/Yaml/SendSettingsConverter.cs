@@ -29,8 +29,7 @@ internal class SendSettingsConverter : IYamlTypeConverter
         
         if (parser.TryConsume<YamlDotNet.Core.Events.Scalar>(out var subScalar) && subScalar.Value == SendToApi)
         {
-            var ast = rootDeserializer(typeof(YamlApiRequestSettings));
-            result.Api = (YamlApiRequestSettings) ast;
+            result.Api = (YamlApiRequestSettings)rootDeserializer(typeof(YamlApiRequestSettings));
             parser.Consume<YamlDotNet.Core.Events.MappingEnd>();
             return result;
         }
