@@ -30,9 +30,9 @@ public class PluginLoadHostedService : IHostedLifecycleService
     {
         try
         {
-            var pluginOptionsServiceCollection = new ServiceCollection();
-            _pluginContextBuilder.PluginOptions.ConfigureProxyPluginServices?.Invoke(_serviceProvider, pluginOptionsServiceCollection);
-            var proxyServiceProvider = new ProxyServiceProvider(pluginOptionsServiceCollection);
+            var proxyServices = new ServiceCollection();
+            _pluginContextBuilder.PluginOptions.ConfigureProxyPluginServices?.Invoke(_serviceProvider, proxyServices);
+            var proxyServiceProvider = new ProxyServiceProvider(proxyServices);
             _pluginContextBuilder.ConfigurePluginServices = services =>
             {
                 _pluginContextBuilder.PluginOptions.ConfigurePluginServices?.Invoke(_serviceProvider, services);
